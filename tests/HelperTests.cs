@@ -7,11 +7,15 @@ using WindowsFirewallHelper;
 namespace rallavex.tests;
 
 // One class, so that its tests, which share the firewall and the config file beside the helper, run one at a time.
-public class HelperTests
+public sealed class HelperTests : IDisposable
 {
     const string ConfigFile = "rallavex.helper.config.txt";
 
-    static string NewFolder() => Directory.CreateTempSubdirectory("rallavex-").FullName;
+    readonly string root = Directory.CreateTempSubdirectory("rallavex-").FullName;
+
+    public void Dispose() => Directory.Delete(root, true);
+
+    string NewFolder(string name) => Directory.CreateDirectory(Path.Join(root, name)).FullName;
 
     static List<IFirewallRule> RulesOf(string version) => FirewallManager.Instance.Rules.Where(rule => rule.Name.EndsWith(" " + version)).ToList();
 
@@ -40,7 +44,7 @@ public class HelperTests
     [Fact]
     public async Task StartupScanAddsTheRulesOfEachVersionedAppFolderOnce()
     {
-        var watched = NewFolder();
+        var watched = NewFolder("watched");
         Directory.CreateDirectory(Path.Join(watched, "app-1.2.3"));
         Directory.CreateDirectory(Path.Join(watched, "app-beta"));
         var held = FirewallManager.Instance.CreateApplicationRule("Rallavex Electron Rule Outbound 1.2.3", FirewallAction.Allow, "held");
@@ -62,7 +66,7 @@ public class HelperTests
     [Fact]
     public async Task WatchAddsTheRulesOfANewAppFolderAndRemovesThemWithIt()
     {
-        var watched = NewFolder();
+        var watched = NewFolder("watched");
         using var host = await StartHelper(watched);
 
         var app = Directory.CreateDirectory(Path.Join(watched, "app-2.0.0"));
@@ -75,11 +79,11 @@ public class HelperTests
     // Runs a copy of the built helper as its own process, with a config holding the folder or none, until it stops.
     // Its console logger writes from a queue that Environment.Exit does not wait for, so that the last line is
     // now and then lost: each run must exit with code 1, and one of three must log the message.
-    static void AssertStopsLogging(string message, string? watched, bool deadWhileRunning = false)
+    void AssertStopsLogging(string message, string? watched, bool deadWhileRunning = false)
     {
-        var folder = NewFolder();
+        var folder = NewFolder("helper");
         foreach (var file in Directory.GetFiles(AppContext.BaseDirectory).Where(file => Path.GetFileName(file) != ConfigFile))
-            File.Copy(file, Path.Join(folder, Path.GetFileName(file)));
+            File.Copy(file, Path.Join(folder, Path.GetFileName(file)), true);
         if (watched != null)
             File.WriteAllText(Path.Join(folder, ConfigFile), watched);
         for (var run = 1; ; run++)
@@ -103,7 +107,7 @@ public class HelperTests
     [Fact]
     public void DeadMarkerStopsTheHelperAtStartAndWhileItRuns()
     {
-        var watched = NewFolder();
+        var watched = NewFolder("watched");
         File.WriteAllText(Path.Join(watched, ".dead"), "");
         AssertStopsLogging("Rallavex Uninstalled, Stopping Service", watched);
         AssertStopsLogging("Rallavex Uninstalled, Stopping Service", watched, deadWhileRunning: true);

@@ -81,6 +81,7 @@ class Program
                         // make the new file the service file
                         serviceFile = fileInfo;
                     }
+                    else oldServiceFiles.Add(fileInfo);
                 }
             }
         }
