@@ -4,6 +4,7 @@ using System.Runtime.Versioning;
 namespace rallavex.tests;
 
 // Each test runs the built installer in a home folder of its own, and stops the services that it started.
+// Off Windows the Program Files path is empty, so the installer copies the service file into rallavex/ in that folder.
 [UnsupportedOSPlatform("windows")]
 public sealed class InstallerTests : IDisposable
 {
@@ -38,9 +39,9 @@ public sealed class InstallerTests : IDisposable
         return path;
     }
 
-    string Install()
+    string Install(int exitCode = 0)
     {
-        var start = new ProcessStartInfo(Path.Join(AppContext.BaseDirectory, "rallavex.helper.installer")) { RedirectStandardOutput = true };
+        var start = new ProcessStartInfo(Path.Join(AppContext.BaseDirectory, "rallavex.helper.installer")) { RedirectStandardOutput = true, WorkingDirectory = home };
         start.Environment["HOME"] = home;
         start.Environment.Remove("XDG_DATA_HOME");
         start.Environment.Remove("XDG_CONFIG_HOME");
@@ -48,7 +49,7 @@ public sealed class InstallerTests : IDisposable
         using var installer = Process.Start(start)!;
         var output = installer.StandardOutput.ReadToEnd();
         installer.WaitForExit();
-        Assert.Equal(0, installer.ExitCode);
+        Assert.Equal(exitCode, installer.ExitCode);
         return output;
     }
 
@@ -59,17 +60,31 @@ public sealed class InstallerTests : IDisposable
     [Fact]
     public void InstallRegistersAndStartsTheServiceFile()
     {
-        var serviceFile = AddServiceFile("rallavex.helper.service.1.exe");
+        AddServiceFile("rallavex.helper.service.1.exe");
 
         var output = Install();
 
         Assert.Equal(Path.Join(home, ".local", "share", "rallavex"), File.ReadAllText(Path.Join(DataFolder, "rallavex.helper.config.txt")));
         Assert.Equal("Rallavex Update Helper Service", Registered("rallavex.helper.service.1", "display"));
         Assert.Equal("2", Registered("rallavex.helper.service.1", "start"));
-        Assert.Equal($"\"{serviceFile}\"", Registered("rallavex.helper.service.1", "binpath"));
+        // The service runs a copy that the user's own programs cannot change, with its config beside it.
+        Assert.Equal($"\"{Path.Join(home, "rallavex", "rallavex.helper.service.1.exe")}\"", Registered("rallavex.helper.service.1", "binpath"));
+        Assert.Equal(Path.Join(home, ".local", "share", "rallavex"), File.ReadAllText(Path.Join(home, "rallavex", "rallavex.helper.config.txt")));
         Assert.Equal("Firewall Rule Management For Rallavex Updates", Registered("rallavex.helper.service.1", "description"));
         Assert.False(ProcessOf("rallavex.helper.service.1").HasExited);
         Assert.Contains("Running.", output);
+    }
+
+    [Fact]
+    public void RerunLeavesTheRunningServiceRunning()
+    {
+        AddServiceFile("rallavex.helper.service.1.exe");
+        Install();
+        var running = ProcessOf("rallavex.helper.service.1");
+
+        Assert.Contains("Running.", Install());
+        Assert.Equal(running.Id, ProcessOf("rallavex.helper.service.1").Id);
+        Assert.False(running.HasExited);
     }
 
     [Fact]
@@ -92,7 +107,7 @@ public sealed class InstallerTests : IDisposable
     [Fact]
     public void InstallWithoutServiceFileRegistersNothing()
     {
-        Assert.Contains("Cannot Find Service File", Install());
+        Assert.Contains("Cannot Find Service File", Install(exitCode: 1));
         Assert.False(Directory.Exists(Services) && Directory.EnumerateFileSystemEntries(Services).Any());
     }
 }

@@ -31,7 +31,7 @@ class Program
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Auto)]
     struct ServiceDescription { public string lpDescription; }
 
-    [DllImport("advapi32.dll", SetLastError = true)]
+    [DllImport("advapi32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     static extern bool ChangeServiceConfig2(nint hService, uint infoLevel, ref ServiceDescription desc);
 
     [DllImport("advapi32.dll", SetLastError = true)]
@@ -53,7 +53,8 @@ class Program
 
         // 1. Save config txt to data directory
         var dataDirectory = Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "rallavex");
-        SaveTextFile("rallavex.helper.config", dataDirectory, "txt", Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "rallavex"));
+        var updateDirectory = Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "rallavex");
+        SaveTextFile("rallavex.helper.config", dataDirectory, "txt", updateDirectory);
 
         // 2. Walk the program directory to find old and new service exe files
         var helperServiceDir = new DirectoryInfo(dataDirectory);
@@ -92,10 +93,20 @@ class Program
             StopAndDeleteService(Path.GetFileNameWithoutExtension(fileInfo.Name));
         }
 
-        // 4. Create the service
+        // 4. Copy the newest service file and its config where only administrators can change them, and run the service from there
+        if (serviceFile != null)
+        {
+            var installDirectory = Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "rallavex");
+            SaveTextFile("rallavex.helper.config", installDirectory, "txt", updateDirectory);
+            var installedFile = new FileInfo(Path.Join(installDirectory, serviceFile.Name));
+            // keep a copy of the same name that is already there: its service may be running it
+            serviceFile = installedFile.Exists ? installedFile : serviceFile.CopyTo(installedFile.FullName);
+        }
+
+        // 5. Create the service
         CreateAndConfigureService();
 
-        return 0;
+        return serviceFile == null ? 1 : 0;
     }
     
     /// <summary>
@@ -150,7 +161,8 @@ class Program
             // Start it now.
             Console.Write("Starting service now... ");
             using var sc = new ServiceController(serviceName);
-            sc.Start();
+            if (sc.Status == ServiceControllerStatus.Stopped)
+                sc.Start();
             sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMilliseconds(TIMEOUT_MS));
             Console.WriteLine("Running.");
         }
