@@ -116,7 +116,7 @@ class Program
     {
         if (serviceFile == null)
         {
-            Console.Write($"Cannot Find Service File");
+            Console.Write("Cannot Find Service File");
         }
         else
         {
@@ -145,7 +145,7 @@ class Program
                     ChangeServiceConfig2(hService, SERVICE_CONFIG_DESCRIPTION, ref desc);
                     SetServiceDescription(serviceName, SVC_DESCRIPTION);
                     Console.WriteLine($"  Binary  : {serviceFile.FullName}");
-                    Console.WriteLine($"  Start   : Automatic (auto-start on reboot)");
+                    Console.WriteLine("  Start   : Automatic (auto-start on reboot)");
                     Console.WriteLine("Service created successfully.");
                 }
                 finally

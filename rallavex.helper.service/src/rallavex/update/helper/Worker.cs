@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using WindowsFirewallHelper;
 using WindowsFirewallHelper.Addresses;
 using WindowsFirewallHelper.FirewallRules;
@@ -176,7 +175,7 @@ namespace rallavex.update.helper
             return rule;
         }
 
-        public dynamic LoadTextFile(string fileName, string folderName, string extension)
+        public string LoadTextFile(string fileName, string folderName, string extension)
         {
             var text = "";
             try
